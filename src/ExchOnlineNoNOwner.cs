@@ -352,7 +352,7 @@ namespace BriteVia
                 path = AlterUrlToFileName(ExecutionPath);
                 if (path != null)
                 {
-                    path += "\\NonOwnerINfo.txt";
+                    path += Path.DirectorySeparatorChar + "NonOwnerINfo.txt";
                 }
                 if (File.Exists(path))
                 {
@@ -382,15 +382,15 @@ namespace BriteVia
         }
 
         /// <summary>
-        /// Cuts off the text after the last backslash. For example "C:\App\tool.exe" gives
-        /// "C:\App". Input with no backslash is returned unchanged.
+        /// Cuts off the text after the last directory separator. For example "C:\App\tool.exe" gives
+        /// "C:\App" on Windows. Input with no separator is returned unchanged.
         /// </summary>
         public static string AlterUrlToFileName(string urlString)
         {
             string urlString2 = urlString;
-            if (urlString.ToLower().Contains("\\"))
+            if (urlString.ToLower().Contains(Path.DirectorySeparatorChar))
             {
-                int pos2 = urlString.LastIndexOf("\\");
+                int pos2 = urlString.LastIndexOf(Path.DirectorySeparatorChar);
                 urlString2 = urlString.Substring(0, pos2);
             }
             return urlString2;
@@ -429,7 +429,7 @@ namespace BriteVia
             m_strErrorFilePath = AlterUrlToFileName(ExecutionPath);
             if (m_strErrorFilePath != null)
             {
-                m_strErrorFilePath += "\\NonOwnerOnlineLOG.txt";
+                m_strErrorFilePath += Path.DirectorySeparatorChar + "NonOwnerOnlineLOG.txt";
             }
             try
             {
@@ -494,7 +494,7 @@ namespace BriteVia
             strPath = AlterUrlToFileName(ExecutionPath);
             if (strPath != null)
             {
-                strPath += "\\NonOwnerINfo.txt";
+                strPath += Path.DirectorySeparatorChar + "NonOwnerINfo.txt";
             }
             if (File.Exists(strPath))
             {
@@ -662,10 +662,10 @@ namespace BriteVia
             string StrNonownerInfo = string.Empty;
             strPath = AlterUrlToFileName(ExecutionPath);
             // This is built before the file name is appended, so it points to the program folder.
-            String dllpath = strPath + "\\Microsoft.IdentityModel.Clients.ActiveDirectory.dll";
+            String dllpath = strPath + Path.DirectorySeparatorChar + "Microsoft.IdentityModel.Clients.ActiveDirectory.dll";
             if (strPath != null)
             {
-                strPath += "\\NonOwnerINfo.txt";
+                strPath += Path.DirectorySeparatorChar + "NonOwnerINfo.txt";
             }
             if (File.Exists(strPath))
             {
