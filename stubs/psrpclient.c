@@ -35,6 +35,7 @@ typedef struct target {
     struct shell *sh;
     async_t op, recv, signal, close;   /* op: create, command or send waiting for its ack */
     char **pending; int npending;      /* server data that came before the receive was posted */
+    int flushing;                      /* pending data is being handed to a new receive */
     char *first;                       /* a command's first fragment, sent after CommandAck */
     struct target *next;
 } target;
@@ -85,7 +86,7 @@ static size_t unbase64(const char *s, unsigned char *out)
     size_t n = 0; uint32_t v = 0; int bits = 0;
     for (; *s; s++) {
         const char *c = strchr(B64, *s);
-        if (!c || !*s) continue;
+        if (!c) continue;
         v = v << 6 | (uint32_t)(c - B64); bits += 6;
         if (bits >= 8) { bits -= 8; out[n++] = v >> bits & 0xFF; }
     }
@@ -173,11 +174,14 @@ static void *reader(void *arg)
         if (!strcmp(name, "Data")) {
             char *body = strchr(line, '>') + 1, *end = strstr(body, "</Data>");
             if (end) *end = 0;
-            if (t->recv.fn) deliver(sh, t, body);
-            else {
+            pthread_mutex_lock(&sh->lock);
+            int later = !t->recv.fn || t->flushing;
+            if (later) {
                 t->pending = realloc(t->pending, ++t->npending * sizeof(char *));
                 t->pending[t->npending - 1] = strdup(body);
             }
+            pthread_mutex_unlock(&sh->lock);
+            if (!later) deliver(sh, t, body);
         } else if (!strcmp(name, "DataAck")) {
             if (t == &sh->pool) sh->opened = 1;
             complete(sh, t, &t->op, 1, NULL, NULL);
@@ -313,14 +317,38 @@ uint32_t WSManRunShellCommandEx(void *shell, uint32_t flags, const u16 *commandI
     return 0;
 }
 
+/* Hands the data that came before the receive was posted to it, in order, from another thread. */
+static void *flush(void *arg)
+{
+    target *t = arg;
+    pthread_mutex_lock(&t->sh->lock);
+    while (t->npending) {
+        char **list = t->pending; int n = t->npending;
+        t->pending = NULL; t->npending = 0;
+        pthread_mutex_unlock(&t->sh->lock);
+        for (int i = 0; i < n; i++) { deliver(t->sh, t, list[i]); free(list[i]); }
+        free(list);
+        pthread_mutex_lock(&t->sh->lock);
+    }
+    t->flushing = 0;
+    pthread_mutex_unlock(&t->sh->lock);
+    return NULL;
+}
+
 uint32_t WSManReceiveShellOutput(void *shell, void *command, uint32_t flags, void *streams, async_t *async, void **op)
 {
     shell_t *sh = shell;
     target *t = command ? command : &sh->pool;
     *op = &t->recv;
+    pthread_mutex_lock(&sh->lock);
     t->recv = *async;
-    for (int i = 0; i < t->npending; i++) { deliver(sh, t, t->pending[i]); free(t->pending[i]); }
-    t->npending = 0;
+    if (t->npending && !t->flushing) {
+        pthread_t th;
+        t->flushing = 1;
+        pthread_create(&th, NULL, flush, t);
+        pthread_detach(th);
+    }
+    pthread_mutex_unlock(&sh->lock);
     return 0;
 }
 
