@@ -169,7 +169,7 @@ namespace BriteVia
                     }
                     strerrStatus = DumpFile(listDumpfile);
                 }
-                listDumpfile = null;
+                listDumpfile = new List<string>();
             }
             return strerrStatus;
         }
@@ -317,7 +317,7 @@ namespace BriteVia
                             }
                             strerrStatus = DumpFile(listDumpfile);
                         }
-                        listDumpfile = null;
+                        listDumpfile = new List<string>();
                     }			
             }
             catch (Exception ex)
@@ -540,7 +540,7 @@ namespace BriteVia
                 script += "$arrayFromFile = $null \n";
                 // Mailboxes are matched by UserPrincipalName against the hash keys. Only mailboxes
                 // that match get Set-Mailbox.
-                script += "Get-Mailbox | ForEach-Object { \n";
+                script += "Get-Mailbox -ResultSize unlimited | ForEach-Object { \n";
                 script += "$array += $_.UserPrincipalName } \n";
                 script += "foreach($MB in $array)\n";
                 script += "{\n";
@@ -638,7 +638,7 @@ namespace BriteVia
             }
             catch (Exception ex)
             {
-                // An exception here leaves strError at "", so the caller gets an empty result.
+                strError = ex.Message;
                 WriteErrorLog(System.DateTime.Now.ToString() + "Failed to Create Connection Reason:" + ex.Message.ToString());
             }
             finally
@@ -720,7 +720,7 @@ namespace BriteVia
                 script += "        $hash.Add($Mbname,\"$arrayAuditadmin $arrayAuditDelegate $arrayAuditOwner\")\n";
                 script += "}\n";
                 script += "$arrayFromFile = $null \n";
-                script += "Get-Mailbox | ForEach-Object { \n";
+                script += "Get-Mailbox -ResultSize unlimited | ForEach-Object { \n";
                 script += "$array += $_.UserPrincipalName } \n";
                 script += "foreach($MB in $array)\n";
                 script += "{\n";
@@ -814,6 +814,7 @@ namespace BriteVia
             }
             catch (Exception ex)
             {
+                strError = ex.Message;
                 WriteErrorLog(System.DateTime.Now.ToString() + "Failed to Create Connection Reason:" + ex.Message.ToString());
             }
             finally

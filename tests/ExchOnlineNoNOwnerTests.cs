@@ -42,7 +42,11 @@ public abstract class StandInTest
 public class ExchOnlineNoNOwnerTests : StandInTest
 {
     [Fact]
-    public void ReadWritesOneLinePerMailbox() => Assert.Equal(Seeded, Read());
+    public void ReadWritesOneLinePerMailbox()
+    {
+        Assert.Equal(Seeded, Read());
+        Assert.Equal(Seeded, Read()); // a second read on the same instance writes the dump again
+    }
 
     [Fact]
     public void ReadRefusesWrongOrEmptyCredentials()
@@ -64,10 +68,15 @@ public class ExchOnlineNoNOwnerTests : StandInTest
     [Fact]
     public void ApplySetsTheSavedListsAndDeletesTheDump()
     {
-        exchange.DumpFile(new List<string> { "ben@contoso.onmicrosoft.com?Update;MoveToDeletedItems?SendAs?MailboxLogin" });
+        // More mailboxes than Get-Mailbox returns by default (1000): the last one is set too.
+        File.WriteAllLines(Beside("mailboxes.state.csv"), File.ReadAllLines(Beside("mailboxes.csv"))
+            .Concat(Enumerable.Range(1, 1000).Select(i => $"User {i},user{i}@contoso.onmicrosoft.com,Update,,,True")));
+        exchange.DumpFile(new List<string> { "ben@contoso.onmicrosoft.com?Update;MoveToDeletedItems?SendAs?MailboxLogin", "user1000@contoso.onmicrosoft.com?Update?SendAs?MailboxLogin" });
         Assert.Equal("Success", exchange.PSScriptInvoked(Admin, Password, ref status));
         Assert.False(File.Exists(Beside("NonOwnerINfo.txt")));
-        Assert.Contains("Ben Walters<MB>ben@contoso.onmicrosoft.com<AA>Update;MoveToDeletedItems<AD>SendAs<AO>MailboxLogin<AS>False", Read());
+        string[] read = Read();
+        Assert.Contains("Ben Walters<MB>ben@contoso.onmicrosoft.com<AA>Update;MoveToDeletedItems<AD>SendAs<AO>MailboxLogin<AS>False", read);
+        Assert.Contains("User 1000<MB>user1000@contoso.onmicrosoft.com<AA>Update<AD>SendAs<AO>MailboxLogin<AS>True", read);
     }
 
     [Fact]
