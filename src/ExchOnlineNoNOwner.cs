@@ -34,9 +34,9 @@ namespace BriteVia
             string schemaUri = "http://schemas.microsoft.com/powershell/Microsoft.Exchange";
 
             SecureString SecuredPassword = new SecureString();
-            foreach (Char item1 in strPassword)
+            foreach (Char passwordChar in strPassword)
             {
-                SecuredPassword.AppendChar(item1);
+                SecuredPassword.AppendChar(passwordChar);
             }
             PSCredential credentials = new PSCredential(strUsername, SecuredPassword);
             WSManConnectionInfo connectionInfo = new WSManConnectionInfo(new Uri(uri), schemaUri, credentials);
@@ -62,7 +62,7 @@ namespace BriteVia
                             pipeLine.Commands.Add(SelectCommand);
                             // The result is kept in a field shared by both retrieval paths, so a
                             // second call replaces the first result.
-                            objCollectionExistingNOnOwner = pipeLine.Invoke();
+                            objCollectionExistingNonOwner = pipeLine.Invoke();
 
                         }
                         runSpace.Close();
@@ -97,15 +97,15 @@ namespace BriteVia
                 }
                 // This point is reached only when Invoke did not throw, because the catch block
                 // returns.
-                if (objCollectionExistingNOnOwner.Count > 0)
+                if (objCollectionExistingNonOwner.Count > 0)
                 {
                     string UserName = string.Empty;
-                    string UserPrinicpalName = string.Empty;
+                    string UserPrincipalName = string.Empty;
                     string auditDelegate = string.Empty;
                     string auditAdmin = string.Empty;
                     string auditOwner = string.Empty;
                     string AuditEnabled = string.Empty;
-                    foreach (PSObject item in objCollectionExistingNOnOwner)
+                    foreach (PSObject item in objCollectionExistingNonOwner)
                     {
 
                         // PSObject property lookup ignores case, so "AuditDelegate" finds the
@@ -121,11 +121,11 @@ namespace BriteVia
                         }
                         if (item.Properties["UserPrincipalName"].Value == null)
                         {
-                            UserPrinicpalName = "null";
+                            UserPrincipalName = "null";
                         }
                         else
                         {
-                            UserPrinicpalName = item.Properties["UserPrincipalName"].Value.ToString();
+                            UserPrincipalName = item.Properties["UserPrincipalName"].Value.ToString();
                         }
                         if (item.Properties["AuditDelegate"].Value == null)
                         {
@@ -161,10 +161,10 @@ namespace BriteVia
                         }
                         // Spaces inside each audit list become ';', so "Update Move" is stored as
                         // "Update;Move" and each list stays one unbroken token.
-                        string returnArray2 = auditAdmin.Replace(" ", ";");
-                        string returnArray3 = auditOwner.Replace(" ", ";");
-                        string returnArray1 = auditDelegate.Replace(" ", ";");
-                        string keyvalue = UserName + "<MB>" + UserPrinicpalName + "<AA>" + returnArray2 + "<AD>" + returnArray1 + "<AO>" + returnArray3 + "<AS>" + AuditEnabled;
+                        string auditAdminList = auditAdmin.Replace(" ", ";");
+                        string auditOwnerList = auditOwner.Replace(" ", ";");
+                        string auditDelegateList = auditDelegate.Replace(" ", ";");
+                        string keyvalue = UserName + "<MB>" + UserPrincipalName + "<AA>" + auditAdminList + "<AD>" + auditDelegateList + "<AO>" + auditOwnerList + "<AS>" + AuditEnabled;
                         listDumpfile.Add(keyvalue);
                     }
                     strerrStatus = DumpFile(listDumpfile);
@@ -194,7 +194,7 @@ namespace BriteVia
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
                 string accessToken;
-                string temp = strUsername + "@" + strDomainName;
+                string strUserAtDomain = strUsername + "@" + strDomainName;
                 AuthenticationContext authContext = new AuthenticationContext("https://login.windows.net/" + strDomainName);
                 ClientCredential userCredential = new ClientCredential(strUsername, strPassword);
                 // Reading Result below blocks until the token call finishes. A failed call
@@ -212,15 +212,15 @@ namespace BriteVia
                 // as name@domain.
                 accessToken = "Bearer " + accessToken;
                 SecureString source = new SecureString();
-                foreach (char strlast in accessToken)
+                foreach (char tokenChar in accessToken)
                 {
-                    source.AppendChar(strlast);
+                    source.AppendChar(tokenChar);
                 }
                 string uri = "https://ps.outlook.com/PowerShell-LiveID?PSVersion=2.0";
 
                 string schemaUri = "http://schemas.microsoft.com/powershell/Microsoft.Exchange";
 
-                PSCredential credentials = new PSCredential(temp, source);
+                PSCredential credentials = new PSCredential(strUserAtDomain, source);
                 WSManConnectionInfo connectionInfo = new WSManConnectionInfo(new Uri(uri + "&BasicAuthToOAuthConversion=true"),schemaUri, credentials);
                     connectionInfo.AuthenticationMechanism = AuthenticationMechanism.Basic;
                     connectionInfo.SkipCACheck = false;
@@ -240,7 +240,7 @@ namespace BriteVia
                                 SelectCommand.Parameters.Add("Property", PropertiesList);
                                 pipeLine.Commands.Add(getMailBoxcommand);
                                 pipeLine.Commands.Add(SelectCommand);
-                                objCollectionExistingNOnOwner = pipeLine.Invoke();
+                                objCollectionExistingNonOwner = pipeLine.Invoke();
 
                             }
                             runSpace.Close();
@@ -250,15 +250,15 @@ namespace BriteVia
                             runSpace.Close();
                             runSpace.Dispose();
                         }
-                        if (objCollectionExistingNOnOwner.Count > 0)
+                        if (objCollectionExistingNonOwner.Count > 0)
                         {
                             string UserName = string.Empty;
-                            string UserPrinicpalName = string.Empty;
+                            string UserPrincipalName = string.Empty;
                             string auditDelegate = string.Empty;
                             string auditAdmin = string.Empty;
                             string auditOwner = string.Empty;
                             string AuditEnabled = string.Empty;
-                            foreach (PSObject item in objCollectionExistingNOnOwner)
+                            foreach (PSObject item in objCollectionExistingNonOwner)
                             {
 
                                 if (item.Properties["Name"].Value == null)
@@ -271,11 +271,11 @@ namespace BriteVia
                                 }
                                 if (item.Properties["UserPrincipalName"].Value == null)
                                 {
-                                    UserPrinicpalName = "null";
+                                    UserPrincipalName = "null";
                                 }
                                 else
                                 {
-                                    UserPrinicpalName = item.Properties["UserPrincipalName"].Value.ToString();
+                                    UserPrincipalName = item.Properties["UserPrincipalName"].Value.ToString();
                                 }
                                 if (item.Properties["AuditDelegate"].Value == null)
                                 {
@@ -309,10 +309,10 @@ namespace BriteVia
                                 {
                                     AuditEnabled = item.Properties["AuditEnabled"].Value.ToString();
                                 }
-                                string returnArray2 = auditAdmin.Replace(" ", ";");
-                                string returnArray3 = auditOwner.Replace(" ", ";");
-                                string returnArray1 = auditDelegate.Replace(" ", ";");
-                                string keyvalue = UserName + "<MB>" + UserPrinicpalName + "<AA>" + returnArray2 + "<AD>" + returnArray1 + "<AO>" + returnArray3 + "<AS>" + AuditEnabled;
+                                string auditAdminList = auditAdmin.Replace(" ", ";");
+                                string auditOwnerList = auditOwner.Replace(" ", ";");
+                                string auditDelegateList = auditDelegate.Replace(" ", ";");
+                                string keyvalue = UserName + "<MB>" + UserPrincipalName + "<AA>" + auditAdminList + "<AD>" + auditDelegateList + "<AO>" + auditOwnerList + "<AS>" + AuditEnabled;
                                 listDumpfile.Add(keyvalue);
                             }
                             strerrStatus = DumpFile(listDumpfile);
@@ -335,7 +335,7 @@ namespace BriteVia
             return strerrStatus;
         }
 
-        private Collection<PSObject> objCollectionExistingNOnOwner = new Collection<PSObject>();
+        private Collection<PSObject> objCollectionExistingNonOwner = new Collection<PSObject>();
         private List<string> listDumpfile = new List<string>();
 
         /// <summary>
@@ -346,7 +346,7 @@ namespace BriteVia
         public string DumpFile(List<string> strdata)
         {
             string path = "";
-            String s = string.Empty;
+            String errorMessage = string.Empty;
             try
             {
                 path = AlterUrlToFileName(ExecutionPath);
@@ -374,11 +374,11 @@ namespace BriteVia
             }
             catch (Exception ex)
             {
-                s = ex.Message;
-                WriteErrorLog("Error in DUmp Statement " + s);
+                errorMessage = ex.Message;
+                WriteErrorLog("Error in DUmp Statement " + errorMessage);
             }
 
-            return s;
+            return errorMessage;
         }
 
         /// <summary>
@@ -387,13 +387,13 @@ namespace BriteVia
         /// </summary>
         public static string AlterUrlToFileName(string urlString)
         {
-            string urlString2 = urlString;
+            string folder = urlString;
             if (urlString.ToLower().Contains(Path.DirectorySeparatorChar))
             {
-                int pos2 = urlString.LastIndexOf(Path.DirectorySeparatorChar);
-                urlString2 = urlString.Substring(0, pos2);
+                int lastSeparatorPosition = urlString.LastIndexOf(Path.DirectorySeparatorChar);
+                folder = urlString.Substring(0, lastSeparatorPosition);
             }
-            return urlString2;
+            return folder;
         }
 
         /// <summary>
@@ -591,12 +591,12 @@ namespace BriteVia
                 script = Getscript(strUsername, strPassword);
                 if (script == "Path Not Found")
                 {
-                    string temp = strUsername;
-                    int lastSpaceCharacterPosition = temp.LastIndexOf("@"); 
-                    if (lastSpaceCharacterPosition != -1)
-                        temp = temp.Substring(lastSpaceCharacterPosition + 1);
+                    string strDomain = strUsername;
+                    int lastAtSignPosition = strDomain.LastIndexOf("@"); 
+                    if (lastAtSignPosition != -1)
+                        strDomain = strDomain.Substring(lastAtSignPosition + 1);
                     WriteErrorLog(System.DateTime.Now.ToString() + "Path Not found");
-                    strError = "Failed to Retrieve Information : " + temp;
+                    strError = "Failed to Retrieve Information : " + strDomain;
                     return strError;
                 }
                 if (script != string.Empty)
@@ -677,27 +677,27 @@ namespace BriteVia
             }
             if (StrNonownerInfo != string.Empty)
             {
-                string strtemp = strUsername + "@" + strDomainName;
-                string AUthtit = "\"Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationContext\"";
+                string strUserAtDomain = strUsername + "@" + strDomainName;
+                string strAuthContextType = "\"Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationContext\"";
                 string strLoginUrl = ToPowerShellLiteral("https://login.windows.net/" + strDomainName);
-                string StrActive = "\"https://outlook.office365.com\"";
-                string straddValue = "\"Bearer {0}\"";
+                string strResource = "\"https://outlook.office365.com\"";
+                string strBearerFormat = "\"Bearer {0}\"";
                 string strConnection = "https://outlook.office365.com/PowerShell-LiveId?BasicAuthToOAuthConversion=true";
                 // Set first, so the Add-Type and the imported session commands below are allowed
                 // to run.
                 script += "Set-ExecutionPolicy RemoteSigned \n";
                 script = script + "Add-Type -Path " + ToPowerShellLiteral(dllpath) + "\n";
-                script = script + "$authContext45 = New-Object " + AUthtit + " -ArgumentList " + strLoginUrl + "\n";
+                script = script + "$authContext = New-Object " + strAuthContextType + " -ArgumentList " + strLoginUrl + "\n";
                 script = script + "$client_id = " + ToPowerShellLiteral(strUsername) + "\n";
                 script = script + "$secret = " + ToPowerShellLiteral(strPassword) + "\n";
                 script += "$CAC = New-Object Microsoft.IdentityModel.Clients.ActiveDirectory.ClientCredential($client_id , $secret) \n";
-                script = script + "$authenticationResult = $authContext45.AcquireTokenAsync(" + StrActive + ",$CAC) \n";
+                script = script + "$authenticationResult = $authContext.AcquireTokenAsync(" + strResource + ",$CAC) \n";
                 script += "$token = $authenticationResult.Result.AccessToken \n";
                 // PowerShell variable names ignore case, so $Token reads the $token set above.
-                script = script + "$Authorization = " + straddValue + " -f $Token \n";
+                script = script + "$Authorization = " + strBearerFormat + " -f $Token \n";
                 script += "$Password = ConvertTo-SecureString -AsPlainText $Authorization -Force \n";
                 script += "$Authorization \n";
-                script = script + "$Ctoken = New-Object System.Management.Automation.PSCredential -ArgumentList  " + ToPowerShellLiteral(strtemp) + ", $Password \n";
+                script = script + "$Ctoken = New-Object System.Management.Automation.PSCredential -ArgumentList  " + ToPowerShellLiteral(strUserAtDomain) + ", $Password \n";
                 script = script + "$Session = New-PSSession -ConfigurationName Microsoft.Exchange -ConnectionUri " + strConnection + " -Credential $Ctoken -Authentication Basic -AllowRedirection \n";
                 script += "Import-PSSession $Session \n ";
                 script = script + "[string[]]$arrayFromFile = Get-Content -Path " + ToPowerShellLiteral(strPath) + "\n";
@@ -769,12 +769,12 @@ namespace BriteVia
                 script = ModernGetscript(strUsername, strPassword, strDomainName);
                 if (script == "Path Not Found")
                 {
-                    string temp = strUsername;
-                    int lastSpaceCharacterPosition = temp.LastIndexOf("@");
-                    if (lastSpaceCharacterPosition != -1)
-                        temp = temp.Substring(lastSpaceCharacterPosition + 1);
+                    string strDomain = strUsername;
+                    int lastAtSignPosition = strDomain.LastIndexOf("@");
+                    if (lastAtSignPosition != -1)
+                        strDomain = strDomain.Substring(lastAtSignPosition + 1);
                     WriteErrorLog(System.DateTime.Now.ToString() + "Path Not found");
-                    strError = "Failed to Retrieve Information : " + temp;
+                    strError = "Failed to Retrieve Information : " + strDomain;
                     return strError;
                 }
                 if (script != string.Empty)
