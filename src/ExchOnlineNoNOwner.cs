@@ -75,7 +75,7 @@ namespace BriteVia
                 }
                 catch (Exception ex)
                 {
-                    strerrStatus = ex.Message.ToString();
+                    strerrStatus = ex.Message;
                     WriteErrorLog("Execption Message :" + strerrStatus);
                     WriteErrorLog("StackTrace :" + ex.StackTrace);
                     // This one remote-shell failure message is replaced by a shorter retry hint.
@@ -322,7 +322,7 @@ namespace BriteVia
             }
             catch (Exception ex)
             {
-                strerrStatus = ex.Message.ToString();
+                strerrStatus = ex.Message;
                 WriteErrorLog("Execption Message :" + strerrStatus);
                 WriteErrorLog("StackTrace :" + ex.StackTrace);
                 if (strerrStatus.Contains("Processing data from remote server ps.outlook.com failed with the following error message: The request for the Windows Remote Shell with ShellId"))
@@ -388,7 +388,7 @@ namespace BriteVia
         public static string AlterUrlToFileName(string urlString)
         {
             string folder = urlString;
-            if (urlString.ToLower().Contains(Path.DirectorySeparatorChar))
+            if (urlString.Contains(Path.DirectorySeparatorChar))
             {
                 int lastSeparatorPosition = urlString.LastIndexOf(Path.DirectorySeparatorChar);
                 folder = urlString.Substring(0, lastSeparatorPosition);
@@ -502,7 +502,7 @@ namespace BriteVia
             }
             else
             {
-                return script = "Path Not Found";
+                return "Path Not Found";
             }
             if (StrNonownerInfo != string.Empty)
             {
@@ -639,7 +639,7 @@ namespace BriteVia
             catch (Exception ex)
             {
                 strError = ex.Message;
-                WriteErrorLog(System.DateTime.Now.ToString() + "Failed to Create Connection Reason:" + ex.Message.ToString());
+                WriteErrorLog(System.DateTime.Now.ToString() + "Failed to Create Connection Reason:" + ex.Message);
             }
             finally
             {
@@ -673,7 +673,7 @@ namespace BriteVia
             }
             else
             {
-                return script = "Path Not Found";
+                return "Path Not Found";
             }
             if (StrNonownerInfo != string.Empty)
             {
@@ -815,7 +815,7 @@ namespace BriteVia
             catch (Exception ex)
             {
                 strError = ex.Message;
-                WriteErrorLog(System.DateTime.Now.ToString() + "Failed to Create Connection Reason:" + ex.Message.ToString());
+                WriteErrorLog(System.DateTime.Now.ToString() + "Failed to Create Connection Reason:" + ex.Message);
             }
             finally
             {
