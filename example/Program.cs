@@ -4,24 +4,24 @@ using System.IO;
 using System.Linq;
 using BriteVia;
 
-var args2 = args.Skip(1).ToArray();
+var jobArgs = args.Skip(1).ToArray();
 var exchange = new ExchOnlineNoNOwner();
 string status = "", result;
 switch (args.FirstOrDefault())
 {
-    case "read" when args2.Length == 2:
-        result = exchange.Validalition(args2[0], args2[1], ref status);
+    case "read" when jobArgs.Length == 2:
+        result = exchange.Validalition(jobArgs[0], jobArgs[1], ref status);
         break;
-    case "read-app" when args2.Length == 3:
-        result = exchange.ModernValidalition(args2[0], args2[1], args2[2], ref status);
+    case "read-app" when jobArgs.Length == 3:
+        result = exchange.ModernValidalition(jobArgs[0], jobArgs[1], jobArgs[2], ref status);
         break;
-    case "apply" when args2.Length > 2:
-        Console.WriteLine(exchange.DumpFile(args2.Skip(2).ToList()));
-        result = exchange.PSScriptInvoked(args2[0], args2[1], ref status);
+    case "apply" when jobArgs.Length > 2:
+        Console.WriteLine(exchange.DumpFile(jobArgs.Skip(2).ToList()));
+        result = exchange.PSScriptInvoked(jobArgs[0], jobArgs[1], ref status);
         break;
-    case "apply-app" when args2.Length > 3:
-        Console.WriteLine(exchange.DumpFile(args2.Skip(3).ToList()));
-        result = exchange.ModernPSScriptInvoked(args2[0], args2[1], args2[2], ref status);
+    case "apply-app" when jobArgs.Length > 3:
+        Console.WriteLine(exchange.DumpFile(jobArgs.Skip(3).ToList()));
+        result = exchange.ModernPSScriptInvoked(jobArgs[0], jobArgs[1], jobArgs[2], ref status);
         break;
     default:
         Console.WriteLine("usage: read USER PASSWORD | read-app CLIENTID SECRET DOMAIN\n" +
